@@ -1,0 +1,77 @@
+using System.IO.Pipes;
+using Microsoft.Extensions.Logging;
+using GarriTix.Agent.Net.Services;
+using GarriTix.Agent.Shared.Constants;
+using GarriTix.Agent.Shared.Ipc;
+
+namespace GarriTix.Agent.Net.Ipc;
+
+public class PipeServerDownload
+{
+    private readonly ILogger<PipeServerDownload> _log;
+    private readonly Downloader _downloader;
+    private readonly PipeServer _pipeserver;
+
+    public PipeServerDownload(
+        ILogger<PipeServerDownload> log,
+        Downloader downloader,
+        PipeServer pipeserver
+    )
+    {
+        _log = log;
+        _downloader = downloader;
+        _pipeserver = pipeserver;
+    }
+
+    public Task StartDownloadAsync(string pipeName, CancellationToken ct)
+        => _pipeserver.RunLoopAsync(pipeName, HandleDownloadClientAsync, PipeServer.PipeAudience.AuthenticatedUsers, ct);
+
+    private async Task HandleDownloadClientAsync(NamedPipeServerStream s, ServerRequest? req, CancellationToken ct)
+    {
+        _log.LogInformation("[HandleDownloadClientAsync] Processing request {kind}", req?.Kind ?? "null");
+        object response;
+
+        try
+        {
+            switch (req)
+            {
+                case DownloadComplexRequest complex:
+                    await _downloader.DownloadComplexAsync(
+                        complex.Url,
+                        complex.OutputPath,
+                        complex.ExpectedHashHex,
+                        ct
+                    );
+                    response = new AckResponse(true);
+                    break;
+
+                case DownloadSimpleRequest download:
+                    await _downloader.DownloadSimpleAsync(
+                        download.Url,
+                        download.OutputPath,
+                        ct
+                    );
+                    response = new AckResponse(true);
+                    break;
+
+                case DownloadJsonRequest json:
+                    response = new DownloadJsonResponse(await _downloader.DownloadJsonAsync(
+                        json.Url, ct
+                    ));
+                    break;
+
+                default:
+                    response = new AckResponse(false, "Unknown request");
+                    break;
+            }
+        }
+        catch (Exception ex)
+        {
+            _log.LogError("[HandleDownloadClientAsync] Error while processing request : {ex}", ex.Message);
+            response = new AckResponse(false, ex.Message);
+        }
+
+        _log.LogInformation("[HandleDownloadClientAsync] Sending JSON response");
+        await Framing.WriteAsync(s, response, ct);
+    }
+}

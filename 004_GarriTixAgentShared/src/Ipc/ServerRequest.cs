@@ -1,0 +1,8 @@
+namespace GarriTix.Agent.Shared.Ipc
+{
+	//
+	// Servers classes mappées en JSON
+	//
+
+	public abstract record ServerRequest(string Kind);
+}

@@ -1,0 +1,23 @@
+namespace GarriTix.Agent.Shared.Models
+{
+	/// <summary>
+	/// Variables stockées en mémoire
+	/// </summary>
+	public sealed record VariablesManifest(
+		// Paramètres dynamiques
+		int PolicyMode,
+		int DesktopShortcut,
+		int StartMenuShortcut,
+		string DownloadBaseUrl,
+		string ManifestUrl,
+		int RefreshDelayMinutes,
+		string DefaultDeployment,
+		bool LicenseActive,
+		// Chemins installation
+		string DataPath,
+		string ProgramPath,
+		string PublicDesktop,
+		string StartMenu
+	);
+
+}
