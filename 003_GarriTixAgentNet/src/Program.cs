@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging.EventLog;
 using Serilog;
 using Serilog.Events;
 using GarriTix.Agent.Net.Ipc;
+using GarriTix.Agent.Shared;
 using GarriTix.Agent.Shared.Log;
 
 namespace GarriTix.Agent.Net;
@@ -13,7 +14,8 @@ public class Program
 {
     public static async Task Main(string[] args)
     {
-        var logDir = Path.GetDirectoryName(@"C:\ProgramData\GarriTix\Agent\Logs\network-.log")!;
+        var logPath = Path.Combine(Global.DataPath, "Logs", "network-.log");
+        var logDir = Path.GetDirectoryName(logPath)!;
         Directory.CreateDirectory(logDir);
 
         Log.Logger = new LoggerConfiguration()
@@ -21,7 +23,7 @@ public class Program
             .Enrich.FromLogContext()
             .WriteTo.File(
                 formatter: new CmTraceFormatter(),
-                path: @"C:\ProgramData\GarriTix\Agent\Logs\network-.log",
+                path: logPath,
                 rollingInterval: RollingInterval.Day,
                 rollOnFileSizeLimit: true,
                 fileSizeLimitBytes: 20971520L,
@@ -40,6 +42,7 @@ public class Program
                 .UseSerilog()
                 .ConfigureLogging((ctx, logging) =>
                 {
+                    if (!OperatingSystem.IsWindows()) return;
                     logging.AddEventLog(new EventLogSettings
                     {
                         SourceName = "GarriTixNetwork",

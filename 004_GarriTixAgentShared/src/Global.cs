@@ -12,7 +12,7 @@ namespace GarriTix.Agent.Shared
 		public static int DesktopShortcut;
 		public static int StartMenuShortcut;
 		public static bool LicenseActive;
-		public const string DataPath = @"C:\ProgramData\GarriTix\Agent";
+		public static string DataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "GarriTix", "Agent");
 		public const string ProgramPath = @"C:\Program Files\GarriTix\Agent";
 		public static int DefaultPolicyMode = 0;
 		public static int DefaultDesktopShortcut = 1;

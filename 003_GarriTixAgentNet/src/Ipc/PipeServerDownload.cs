@@ -1,7 +1,6 @@
 using System.IO.Pipes;
 using Microsoft.Extensions.Logging;
 using GarriTix.Agent.Net.Services;
-using GarriTix.Agent.Shared.Constants;
 using GarriTix.Agent.Shared.Ipc;
 
 namespace GarriTix.Agent.Net.Ipc;

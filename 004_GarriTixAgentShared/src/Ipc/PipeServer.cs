@@ -35,6 +35,10 @@ public class PipeServer
     /// </summary>
     public NamedPipeServerStream CreateServer(string PipeName, PipeAudience audience)
     {
+        // Pipe ACLs exist only on Windows; elsewhere the same pipe is created without them.
+        if (!OperatingSystem.IsWindows())
+            return new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+
         _log.LogInformation("[CreateServer] {pipe} - Creating pipe security rules (audience={audience})", PipeName, audience);
         var pipeSecurity = new PipeSecurity();
 

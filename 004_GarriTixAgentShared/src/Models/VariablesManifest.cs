@@ -18,6 +18,9 @@ namespace GarriTix.Agent.Shared.Models
 		string ProgramPath,
 		string PublicDesktop,
 		string StartMenu
-	);
+	)
+	{
+		public VariablesManifest() : this(0, 0, 0, "", "", 0, "", false, "", "", "", "") { }
+	}
 
 }
