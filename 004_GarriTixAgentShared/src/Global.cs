@@ -8,6 +8,7 @@ namespace GarriTix.Agent.Shared
 		/// <summary>
 		/// Live values; the Default* fields hold the fallbacks used to reset them.
 		/// </summary>
+		public const string APPNAMEAGENT = "GarriTix Agent";
 		public static int PolicyMode;
 		public static int DesktopShortcut;
 		public static int StartMenuShortcut;

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Serilog;
 using Microsoft.Extensions.Logging.EventLog;
 using Serilog.Events;
+using GarriTix.Agent.Shared;
 using GarriTix.Agent.Shared.Log;
 using GarriTix.Agent.Shared.Models;
 using GarriTix.Agent.Syst.Ipc;
@@ -14,7 +15,7 @@ public class Program
 {
     public static async Task Main(string[] args)
     {
-        var LogPath = @"C:\ProgramData\GarriTix\Agent\Logs\agent-.log";
+        var LogPath = Path.Combine(Global.DataPath, "Logs", "agent-.log");
         Directory.CreateDirectory(Path.GetDirectoryName(LogPath)!);
         const int retained = 10;
 
@@ -48,6 +49,7 @@ public class Program
                 .UseSerilog()
                 .ConfigureLogging((ctx, logging) =>
                 {
+                    if (!OperatingSystem.IsWindows()) return;
                     logging.AddEventLog(new EventLogSettings
                     {
                         SourceName = "GarriTixAgent",
@@ -56,6 +58,10 @@ public class Program
                 })
                 .ConfigureServices((ctx, services) =>
                 {
+                    // Host settings (command line or environment) may replace the catalogue server's defaults.
+                    Global.DefaultManifestUrl = ctx.Configuration["DefaultManifestUrl"] ?? Global.DefaultManifestUrl;
+                    Global.DefaultDownloadBaseUrl = ctx.Configuration["DefaultDownloadBaseUrl"] ?? Global.DefaultDownloadBaseUrl;
+
                     services.AddSingleton<Refresh>();
                     services.AddSingleton<InstallerService>();
                     services.AddSingleton<InstalledSoftware>();

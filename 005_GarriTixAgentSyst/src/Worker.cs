@@ -50,7 +50,7 @@ public sealed class Worker : BackgroundService
             {
                 // A failed refresh is logged and the loop goes on waiting, so one bad cycle never
                 // stops the service.
-                await _refresh.GlobalRefreshAsync(stoppingToken: stoppingToken);
+                await _refresh.GlobalRefreshAsync(ct: stoppingToken);
             }
             catch (Exception ex)
             {

@@ -42,7 +42,7 @@ public class PipeServerData
     public Task StartDataAsync( string pipeName, CancellationToken ct)
     {
         // The loop accepts only clients that pass the Authenticated audience check.
-        return _pipeserver.RunLoopAsync(pipeName, HandleDataClientAsync,PipeServer.PipeAudience.Authenticated, ct);
+        return _pipeserver.RunLoopAsync(pipeName, HandleDataClientAsync,PipeServer.PipeAudience.AuthenticatedUsers, ct);
     }
 
     /// <summary>
@@ -78,8 +78,8 @@ public class PipeServerData
                         Global.RefreshDelayMinutes,
                         Global.DefaultDeployment,
                         Global.LicenseActive,
-                        Global.AgentProgramDataDir,
-                        Global.AgentProgramFilesDir,
+                        Global.DataPath,
+                        Global.ProgramPath,
                         Global.PublicDesktop,
                         Global.StartMenu));
                         break;

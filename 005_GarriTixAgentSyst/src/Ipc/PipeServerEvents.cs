@@ -24,7 +24,7 @@ public class PipeServerEvents
     }
 
     public Task StartEventsAsync(string pipeName, CancellationToken ct)
-        => _pipeserver.RunLoopAsync(pipeName, HandleEventsClientAsync, ct: ct);
+        => _pipeserver.RunLoopAsync(pipeName, HandleEventsClientAsync, PipeServer.PipeAudience.AuthenticatedUsers, ct);
 
     private async Task HandleEventsClientAsync(NamedPipeServerStream s, ServerRequest req, CancellationToken ct)
     {

@@ -100,7 +100,7 @@ namespace GarriTix.Agent.Syst.Services
             {
                 _log.LogInformation("[DesktopShortcutManagement] DesktopShortcut Enabled");
                 string shortcutPath = Path.Combine(Global.PublicDesktop, "GarriTix.lnk");
-                string targetExePath = Path.Combine(Global.AgentProgramFilesDir, "GarriTix.Agent.UI.exe");
+                string targetExePath = Path.Combine(Global.ProgramPath, "GarriTix.Agent.UI.exe");
                 if (!File.Exists(shortcutPath))
                 {
                     _log.LogInformation("[DesktopShortcutManagement] Add Shortcut to public desktop : {shortcutPath}", shortcutPath);
@@ -139,7 +139,7 @@ namespace GarriTix.Agent.Syst.Services
             {
                 _log.LogInformation("[StartMenuShortcutManagement] StarMenuShortcut Enabled");
                 string shortcutPath = Path.Combine(Global.StartMenu, "GarriTix.lnk");
-                string targetExePath = Path.Combine(Global.AgentProgramFilesDir, "GarriTix.Agent.UI.exe");
+                string targetExePath = Path.Combine(Global.ProgramPath, "GarriTix.Agent.UI.exe");
                 if (!File.Exists(shortcutPath))
                 {
                      _log.LogInformation("[StartMenuShortcutManagement] Add Shortcut to Start Menu : {shortcutPath}", shortcutPath);
@@ -180,8 +180,8 @@ namespace GarriTix.Agent.Syst.Services
                     // A random base name keeps the .json and .sig pair together and avoids clashes
                     // with overlapping refreshes in the same directory.
                     string randomname = Path.GetRandomFileName();
-                    string tempPathJson = Path.Combine(Global.AgentProgramDataDir, randomname + ".json");
-                    string tempPathSig = Path.Combine(Global.AgentProgramDataDir, randomname + ".sig");
+                    string tempPathJson = Path.Combine(Global.DataPath, randomname + ".json");
+                    string tempPathSig = Path.Combine(Global.DataPath, randomname + ".sig");
 
                     try
                     {
@@ -261,7 +261,7 @@ namespace GarriTix.Agent.Syst.Services
                     await _policyReader.ReadSoftwarePolicy();
 
                     _log.LogInformation("[GetSotwareCatalogAsync] Start downloading svg logo");
-                    string pathLogoSVGDir = Path.Combine(Global.AgentProgramDataDir, "LogoSVG");
+                    string pathLogoSVGDir = Path.Combine(Global.DataPath, "LogoSVG");
                     Directory.CreateDirectory(pathLogoSVGDir);
 
                     foreach(var software in _catalogStore.All())
@@ -322,7 +322,7 @@ namespace GarriTix.Agent.Syst.Services
         }
 
         /// <summary>
-        /// Verifie si le services GarriTix.Agent.Net tourne ou non. Si ce n'est pas le cas, c'est probablement ce qui pose problème pour le DL du manifest.
+        /// Verifie si le services GarriTixNetwork tourne ou non. Si ce n'est pas le cas, c'est probablement ce qui pose problème pour le DL du manifest.
         /// </summary>
         /// <returns></returns>
         private bool IsNetServiceRunning()
@@ -331,7 +331,7 @@ namespace GarriTix.Agent.Syst.Services
             {
                 // Any failure to query the service, such as a missing service or access denied,
                 // counts as not running.
-                using var sc = new System.ServiceProcess.ServiceController("GarriTix.Agent.Net");
+                using var sc = new System.ServiceProcess.ServiceController("GarriTixNetwork");
                 return sc.Status == System.ServiceProcess.ServiceControllerStatus.Running;
             }
             catch (Exception ex)
