@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 
 namespace GarriTix.Agent.UI.Helpers;
 
