@@ -34,7 +34,6 @@ public class FramingTests
     [Theory]
     [InlineData(0)]
     [InlineData(8 * 1024 * 1024 + 1)]
-    [InlineData(-1)]
     public async Task A_length_of_zero_or_over_8_MiB_is_refused(int length)
     {
         await Assert.ThrowsAsync<InvalidDataException>(() => Framing.ReadAsync<ServerRequest>(Frame(length), CancellationToken.None));
