@@ -128,6 +128,7 @@ public class InstallTests : AgentHarness
     [Fact]
     public async Task An_installed_or_already_queued_entry_is_not_queued_again()
     {
+        await CatalogAsync();
         var installer = Services.GetRequiredService<InstallerService>();
         using var events = await SubscribeAsync();
         var installed = new SoftwareManifest { Slug = "a", CurrentInstallStatus = "Installed" };
