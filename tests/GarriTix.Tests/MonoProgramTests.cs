@@ -8,10 +8,8 @@ public class MonoProgramTests
 {
     private static string CopyOutput(string project)
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "GarriTix.slnx"))) root = Path.GetDirectoryName(root)!;
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        var from = Path.Combine(root, project, "bin", configuration, "net48");
+        var from = Path.Combine(AgentHarness.RepoRoot(), project, "bin", configuration, "net48");
         var to = Directory.CreateTempSubdirectory().FullName;
         foreach (var f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
         return to;
