@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using GarriTix.Agent.Net.Ipc;
 using GarriTix.Agent.Net.Services;
+using GarriTix.Agent.Shared;
 using GarriTix.Agent.Shared.Ipc;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -22,6 +23,7 @@ public sealed class DownloadPipeTests : IAsyncLifetime
 
     public Task InitializeAsync()
     {
+        Global.DataPath = _dir;
         _http = new LocalHttp(async ctx =>
         {
             switch (ctx.Request.Url!.AbsolutePath)
@@ -74,7 +76,7 @@ public sealed class DownloadPipeTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task A_wrong_hash_a_missing_file_or_another_request_answers_not_ok()
+    public async Task A_wrong_hash_a_missing_file_a_path_outside_the_data_folder_or_another_request_answers_not_ok()
     {
         var complex = Path.Combine(_dir, "bad.bin");
         var bad = await Send(new DownloadComplexRequest(_http.Url + "/file", complex, new string('0', 64)));
@@ -84,6 +86,11 @@ public sealed class DownloadPipeTests : IAsyncLifetime
         Assert.False(File.Exists(complex));
 
         Assert.False((await Send(new DownloadSimpleRequest(_http.Url + "/missing", Path.Combine(_dir, "m.bin")))).Ok);
+
+        var outside = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        Assert.False((await Send(new DownloadSimpleRequest(_http.Url + "/file", outside))).Ok);
+        Assert.False((await Send(new DownloadComplexRequest(_http.Url + "/file", outside, Convert.ToHexString(SHA256.HashData(Payload))))).Ok);
+        Assert.False(File.Exists(outside));
 
         var other = await Send(new GetCatalogRequest());
         Assert.False(other.Ok);

@@ -1,6 +1,7 @@
 using System.IO.Pipes;
 using Microsoft.Extensions.Logging;
 using GarriTix.Agent.Net.Services;
+using GarriTix.Agent.Shared;
 using GarriTix.Agent.Shared.Ipc;
 
 namespace GarriTix.Agent.Net.Ipc;
@@ -23,7 +24,7 @@ public class PipeServerDownload
     }
 
     public Task StartDownloadAsync(string pipeName, CancellationToken ct)
-        => _pipeserver.RunLoopAsync(pipeName, HandleDownloadClientAsync, PipeServer.PipeAudience.AuthenticatedUsers, ct);
+        => _pipeserver.RunLoopAsync(pipeName, HandleDownloadClientAsync, PipeServer.PipeAudience.SystemOnly, ct);
 
     private async Task HandleDownloadClientAsync(NamedPipeServerStream s, ServerRequest? req, CancellationToken ct)
     {
@@ -37,7 +38,7 @@ public class PipeServerDownload
                 case DownloadComplexRequest complex:
                     await _downloader.DownloadComplexAsync(
                         complex.Url,
-                        complex.OutputPath,
+                        InsideDataPath(complex.OutputPath),
                         complex.ExpectedHashHex,
                         ct
                     );
@@ -47,7 +48,7 @@ public class PipeServerDownload
                 case DownloadSimpleRequest download:
                     await _downloader.DownloadSimpleAsync(
                         download.Url,
-                        download.OutputPath,
+                        InsideDataPath(download.OutputPath),
                         ct
                     );
                     response = new AckResponse(true);
@@ -72,5 +73,15 @@ public class PipeServerDownload
 
         _log.LogInformation("[HandleDownloadClientAsync] Sending JSON response");
         await Framing.WriteAsync(s, response, ct);
+    }
+
+    // Files are only written inside the agent's data folder.
+    private static string InsideDataPath(string path)
+    {
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Global.DataPath)) + Path.DirectorySeparatorChar;
+        var full = Path.GetFullPath(path);
+        if (!full.StartsWith(root, OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
+            throw new UnauthorizedAccessException($"Output path outside {Global.DataPath}: {path}");
+        return full;
     }
 }

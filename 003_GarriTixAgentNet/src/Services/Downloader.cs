@@ -37,6 +37,7 @@ public class Downloader
 
     public async Task DownloadComplexAsync(string url, string outputPath, string expectedHashHex, CancellationToken ct)
     {
+        HttpResponseMessage? resp = null;
         try
         {
             _log.LogInformation("[DownloadComplexAsync] Downloading {url}", url);
@@ -47,7 +48,6 @@ public class Downloader
 
             var http = _httpNoRedirect;
             var current = new Uri(url, UriKind.Absolute);
-            HttpResponseMessage? resp = null;
 
             int redirectsUsed = 0;
             const int MaxRedirects = 10;
@@ -129,6 +129,7 @@ public class Downloader
 
                 if (!actualHash.Equals(expectedHashHex, StringComparison.OrdinalIgnoreCase))
                 {
+                    await dst.DisposeAsync();
                     try { File.Delete(outputPath); } catch { }
                     throw new InvalidOperationException($"Hash mismatch (expected={expectedHashHex}, got={actualHash}).");
                 }
@@ -140,6 +141,7 @@ public class Downloader
         }
         catch (Exception ex)
         {
+            resp?.Dispose();
             _log.LogError(ex, "[DownloadComplexAsync] Error while downloading");
             throw;
         }
