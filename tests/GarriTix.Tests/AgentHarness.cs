@@ -30,8 +30,8 @@ public abstract class AgentHarness : IAsyncLifetime
     protected static readonly string Catalog = Path.Combine(RepoRoot(), "stubs", "catalog");
     protected readonly string DataPath = Directory.CreateTempSubdirectory().FullName;
     protected ServiceProvider Services = null!;
-    /// <summary>Bodies served instead of the catalogue stand-in's files, by URL path; /slow answers after 500 ms.</summary>
-    protected readonly Dictionary<string, byte[]> Served = new();
+    /// <summary>Bodies served instead of the catalogue stand-in's files, by URL path (null answers 404); /slow answers after 500 ms.</summary>
+    protected readonly Dictionary<string, byte[]?> Served = new();
 
     public static string RepoRoot()
     {
@@ -51,7 +51,7 @@ public abstract class AgentHarness : IAsyncLifetime
             var path = ctx.Request.Url!.AbsolutePath;
             if (path == "/slow") await Task.Delay(500);
             var file = Path.Combine(Catalog, path.TrimStart('/'));
-            if (Served.TryGetValue(path, out var body)) await LocalHttp.WriteAsync(ctx, body);
+            if (Served.TryGetValue(path, out var body)) await LocalHttp.WriteAsync(ctx, body ?? [], body is null ? 404 : 200);
             else if (File.Exists(file)) await LocalHttp.WriteAsync(ctx, File.ReadAllBytes(file));
             else ctx.Response.StatusCode = 404;
         });

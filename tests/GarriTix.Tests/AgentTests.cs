@@ -33,9 +33,11 @@ public class CatalogTests : AgentHarness
     }
 
     [Fact]
-    public async Task A_tampered_signature_empties_the_catalog_and_says_why()
+    public async Task A_missing_logo_keeps_the_catalog_and_a_tampered_signature_empties_it_and_says_why()
     {
+        Served["/logos/sevenzip.svg"] = null;
         Assert.Equal(4, (await CatalogAsync()).Count);
+        Assert.False(File.Exists(Path.Combine(DataPath, "LogoSVG", "sevenzip.svg")));
         using var events = await SubscribeAsync();
 
         Served["/GarriTix-SoftwareList.json.sig"] = Encoding.ASCII.GetBytes(Convert.ToBase64String(new byte[256]));

@@ -16,6 +16,10 @@ public class PipeServerEvents
     /// </summary>
     private readonly ConcurrentDictionary<(string Type, string Target), StatusEvent> _lastByLot = new();
     private int _nextId;
+    /// <summary>
+    /// One write at a time, so a replay and a broadcast never interleave their frames on a pipe.
+    /// </summary>
+    private readonly SemaphoreSlim _writeLock = new(1, 1);
 
     public PipeServerEvents(ILogger<PipeServerEvents> log, PipeServer pipeserver)
     {
@@ -55,7 +59,7 @@ public class PipeServerEvents
                 if (!s.IsConnected)
                     break;
 
-                await Framing.WriteAsync(s, evt, ct, _pipeserver.JsonOptions).ConfigureAwait(false);
+                await WriteAsync(s, evt, ct).ConfigureAwait(false);
             }
         }
         catch (OperationCanceledException) { /* bye */ }
@@ -110,7 +114,7 @@ public class PipeServerEvents
                     if (!s.IsConnected)
                         break;
 
-                    await Framing.WriteAsync(s, evt, ct, _pipeserver.JsonOptions).ConfigureAwait(false);
+                    await WriteAsync(s, evt, ct).ConfigureAwait(false);
                 }
             }
             catch
@@ -119,6 +123,13 @@ public class PipeServerEvents
                 try { s.Dispose(); } catch { }
             }
         }
+    }
+
+    private async Task WriteAsync(NamedPipeServerStream s, StatusEvent evt, CancellationToken ct)
+    {
+        await _writeLock.WaitAsync(ct).ConfigureAwait(false);
+        try { await Framing.WriteAsync(s, evt, ct, _pipeserver.JsonOptions).ConfigureAwait(false); }
+        finally { _writeLock.Release(); }
     }
 
     public async Task ReportAsync(StatusEvent evt, CancellationToken ct)
@@ -144,7 +155,7 @@ public class PipeServerEvents
             if (!s.IsConnected) { _subscribers.TryRemove(id, out _); continue; }
             try
             {
-                await Framing.WriteAsync(s, evt, ct, _pipeserver.JsonOptions).ConfigureAwait(false); 
+                await WriteAsync(s, evt, ct).ConfigureAwait(false); 
             }
             catch
             {

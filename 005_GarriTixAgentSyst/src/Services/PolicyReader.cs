@@ -250,7 +250,7 @@ namespace GarriTix.Agent.Syst.Services
                     {
                         // The comparison ignores case, but the string is stored exactly as read.
                         // For example, "available" is kept in lower case.
-                        if (s.ToUpper() == "AVAILABLE" || s.ToUpper() == "NOTAVAILABLE")
+                        if (s.ToUpperInvariant() == "AVAILABLE" || s.ToUpperInvariant() == "NOTAVAILABLE")
                             _log.LogInformation($"[ReadGeneralPolicy] DefaultDeployment = {{defaultdeployment}}", s);
                         else
                         {

@@ -168,8 +168,8 @@ namespace GarriTix.Agent.Syst.Services
         }
 
         /// <summary>
-        /// Any failure in this method leaves the catalog empty, so callers never see a half-updated
-        /// catalog.
+        /// Any failure in this method, but a logo's download, leaves the catalog empty, so callers
+        /// never see a half-updated catalog.
         /// </summary>
         public async Task GetSotwareCatalogAsync(CancellationToken ct)
         {
@@ -219,8 +219,9 @@ namespace GarriTix.Agent.Syst.Services
                             catch (System.Text.Json.JsonException ex)
                             {
                                 skipped++;
-                                string slug = element.TryGetProperty("Slug", out var s)
-                                              ? (s.GetString() ?? "?")
+                                string slug = element.ValueKind == System.Text.Json.JsonValueKind.Object && element.TryGetProperty("Slug", out var s)
+                                              && s.ValueKind == System.Text.Json.JsonValueKind.String
+                                              ? s.GetString()!
                                               : "?";
                                 _log.LogWarning("[GetSotwareCatalogAsync] Software skipped (invalid JSON): Slug='{Slug}' - {Message}",slug, ex.Message);
                             }
@@ -276,7 +277,9 @@ namespace GarriTix.Agent.Syst.Services
                             // The 50 ms pause spaces out successive requests to the download pipe.
                             // It can be cancelled through ct.
                             await Task.Delay(50, ct);
-                            await _downloadpipe.RequestDownloadSimpleAsync(url, outputPath, ct);
+                            // A logo that fails to download is left out; the catalog stays.
+                            try { await _downloadpipe.RequestDownloadSimpleAsync(url, outputPath, ct); }
+                            catch (InvalidOperationException ex) { _log.LogWarning(ex, "[GetSotwareCatalogAsync] Logo not downloaded for {Slug}", software.Slug); }
                         }
                     }
 
