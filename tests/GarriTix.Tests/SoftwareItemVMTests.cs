@@ -38,6 +38,7 @@ public class SoftwareItemVMTests
         Assert.Equal((false, "1.3"), (Row("Not Found", "").IsUpToDate, Row("Not Found", "").VersionToShow));
         Assert.Equal((false, "1.2 -> 1.3"), (Row("Old Version Installed", "1.2").IsUpToDate, Row("Old Version Installed", "1.2").VersionToShow));
         Assert.Equal((true, "1.3"), (Row("Installed", "1.3.0").IsUpToDate, Row("Installed", "1.3.0").VersionToShow));
+        Assert.Equal((true, "X"), (Row("Old Version Installed", "1.3", "1.3.0").IsUpToDate, Buttons(Row("Old Version Installed", "1.3", "1.3.0"))));
         Assert.Equal((false, "8.0 -> 9.1"), (Row("Installed", "8", "9.1").IsUpToDate, Row("Installed", "8", "9.1").VersionToShow));
         Assert.Equal((false, "beta"), (Row("Installed", "beta").IsUpToDate, Row("Installed", "beta").VersionToShow));
     }

@@ -104,7 +104,7 @@ public sealed class SoftwareItemVM : INotifyPropertyChanged
       if (!currentOk) return false; // version locale illisible = considérer pas à jour
       if (!targetOk) return false;  // version cible illisible = pas à jour
 
-      return current >= target;
+      return Full(current) >= Full(target);
     }
   }
 
@@ -133,7 +133,7 @@ public sealed class SoftwareItemVM : INotifyPropertyChanged
       var tgtOk = TryParseVersion(_manifest.TargetVersion, out var target);
 
       if (!curOk || !tgtOk) return _manifest.CurrentInstallVersion;
-      if (current >= target) return _manifest.TargetVersion;
+      if (Full(current) >= Full(target)) return _manifest.TargetVersion;
       return $"{current} -> {target}";
     }
   }
@@ -150,6 +150,9 @@ public sealed class SoftwareItemVM : INotifyPropertyChanged
     var normalized = string.Join('.', parts.Take(4));
     return Version.TryParse(normalized, out v);
   }
+
+  /// <summary>Missing components count as 0, so 1.3 and 1.3.0 are the same release.</summary>
+  private static Version Full(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
 
   public bool IsLoading
   {

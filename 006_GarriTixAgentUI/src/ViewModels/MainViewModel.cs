@@ -118,7 +118,9 @@ namespace GarriTix.Agent.UI.ViewModels
             _log = log;
             
             _log.LogDebug("[MainViewModel] Loading MainViewModel");
-            _eventspipe.OnStatus += e =>
+            // The pipe raises events off the UI thread, so the ObservableCollection, its rows and
+            // the ready flag are only touched through the dispatcher.
+            _eventspipe.OnStatus += e => _ui.BeginInvoke(() =>
             {
                 // Events that arrive while the catalogue is loading are queued rather than
                 // dropped. The queue is replayed by FlushPendingEvents once the rows exist.
@@ -133,10 +135,8 @@ namespace GarriTix.Agent.UI.ViewModels
                     return;
                 }
 
-                // The pipe raises events off the UI thread, so the ObservableCollection and its
-                // rows are only touched through the dispatcher.
-                _ui.BeginInvoke(() => ApplyStatusEvent(e));
-            };
+                ApplyStatusEvent(e);
+            });
             // Refresh is disabled while a load is running.
             RefreshCommand = new RelayCommand(async _ => await LoadAsync(), _ => !IsBusy);
 
@@ -238,10 +238,11 @@ namespace GarriTix.Agent.UI.ViewModels
                             _log.LogInformation("[LoadAsync] Received {count} softwares", list.Count);
             
                             // An empty catalogue still marks the catalogue ready and flushes the
-                            // queue, otherwise queued events would wait forever. _all keeps the
-                            // previous list.
+                            // queue, otherwise queued events would wait forever. _all is emptied
+                            // too, so a later filter does not bring back the previous list.
                             if (list.Count == 0)
                             {
+                                _all = Array.Empty<SoftwareManifest>();
                                 SoftwaresWPF.Clear();
                                 StatusUI = "No software available";
                                 _catalogReady = true;
@@ -269,6 +270,9 @@ namespace GarriTix.Agent.UI.ViewModels
                         {
                             _log.LogError(ex, "[LoadAsync] Failed");
                             StatusUI = "Error : " + ex.Message;
+                            // The rows already shown stay, so queued events are replayed on them.
+                            _catalogReady = true;
+                            FlushPendingEvents();
                         }
                         finally
                         {
