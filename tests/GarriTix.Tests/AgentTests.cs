@@ -231,7 +231,7 @@ public class DetectionTests : AgentHarness
             """);
 
         Assert.Equal("Old Version Installed 1.5", Detect(1, "^alpha", "2.0"));
-        Assert.Equal("Installed 1.5", Detect(1, "^alpha", "1.5"));
+        Assert.Equal("Installed 1.5", Detect(1, "^alpha", "1.5.0"));
         Assert.Equal("Installed", Detect(2, "Beta", "9.9"));
         Assert.Equal("Installed 3.1.0.0", Detect(3, @"^Gamma\.App$", "3.0"));
         Assert.Equal("Old Version Installed 3.1.0.0", Detect(3, @"^Gamma\.App$", "4.0"));

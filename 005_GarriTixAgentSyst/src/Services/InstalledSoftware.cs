@@ -108,6 +108,8 @@ public sealed class InstalledSoftware
                     // A missing or unparseable DisplayVersion leaves instVer null and falls to the
                     // "Installed" branch below.
                     Version.TryParse(instVerStr, out var instVer);
+                    // Missing components count as 0, so DisplayVersion 1.5 meets target 1.5.0.
+                    if (instVer != null) instVer = new Version(instVer.Major, instVer.Minor, Math.Max(instVer.Build, 0), Math.Max(instVer.Revision, 0));
 
                     // Example: target 2.0 with DisplayVersion 2.1 gives "Installed"; with 1.9 it
                     // gives "Old Version Installed".
