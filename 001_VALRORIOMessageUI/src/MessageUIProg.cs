@@ -100,8 +100,10 @@ namespace VALRORIOMessageUI
                 // Launch Form
                 Fonction.LOG("Start Form : " + lang);
                 MyForm form = new MyForm(WindowsTitle, Title, SubTitle, Message, Button1, Button2, Button3, timeout);
-                // Blocks until the form closes; Result is then read as the exit code.
-                Application.Run(form);
+                // Blocks until the form closes; Result is then read as the exit code. A form that
+                // failed to build is already closed and disposed, so it is not run.
+                if (!form.IsDisposed)
+                    Application.Run(form);
 
                 Fonction.LOG("Result  : " + form.Result.ToString());
                 return form.Result;

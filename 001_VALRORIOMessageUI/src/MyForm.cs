@@ -38,11 +38,11 @@ namespace VALRORIOMessageUI
                     else
                     {
                         Fonction.LOG("Error : logo.ico not found");
-                        // Close inside the constructor does not stop construction; later steps
-                        // still run and can overwrite this code, for example a button click sets
-                        // 1-3.
+                        // Close before the window has a handle disposes the form, so construction
+                        // stops here and Main returns this code without running the form.
                         Result = 11;
                         Close();
+                        return;
                     }
                 }
 
@@ -78,10 +78,10 @@ namespace VALRORIOMessageUI
                 else
                 {
                     Fonction.LOG("Error : Png File not found");
-                    // Same rule as the icon: a later button click or timeout replaces 12 in
-                    // Result.
+                    // Same rule as the icon: the form is disposed and Main returns 12.
                     Result = 12;
                     Close();
+                    return;
                 }
 
                 // Labels
