@@ -29,7 +29,7 @@ public class MonoProgramTests
     [Fact]
     public void MessageUI_shows_the_window_and_exits_with_the_button_pressed()
     {
-        var dir = CopyOutput("001_VALRORIOMessageUI");
+        var dir = CopyOutput("VALRORIOMessageUI");
         // Button2 sits at (210, 235) in the window, 150x30.
         File.WriteAllText(Path.Combine(dir, "click.sh"), """
             mono MessageUI.exe & p=$!
@@ -46,11 +46,11 @@ public class MonoProgramTests
     [Fact]
     public void MessageUI_exits_21_without_png_22_without_language_20_on_a_bad_timeout()
     {
-        var dir = CopyOutput("001_VALRORIOMessageUI");
+        var dir = CopyOutput("VALRORIOMessageUI");
         File.Delete(Path.Combine(dir, "logo.png"));
         Assert.Equal(21, RunMessageUI(dir));
 
-        dir = CopyOutput("001_VALRORIOMessageUI");
+        dir = CopyOutput("VALRORIOMessageUI");
         var config = Path.Combine(dir, "MessageUIConfig.xml");
         File.WriteAllText(config, File.ReadAllText(config).Replace("id=\"default\"", "id=\"zz\""));
         Assert.Equal(22, RunMessageUI(dir));
@@ -62,7 +62,7 @@ public class MonoProgramTests
     [Fact]
     public void UserProcess_writes_a_digit_per_name_and_80_without_argument()
     {
-        var dir = CopyOutput("002_ProcessReader");
+        var dir = CopyOutput("ProcessReader");
         using var sleeper = Process.Start("sleep", "60");
         try
         {
