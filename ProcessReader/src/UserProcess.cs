@@ -49,13 +49,13 @@ namespace ProcessReader
 							bool isWinOK = false;
 							// Every instance is scanned, so one visible window among several
 							// processes gives 3.
-							foreach (Process REQP in Procs)
+							foreach (Process proc in Procs)
 							{
 								// Recupere le titre de la fenetre
-								if (!string.IsNullOrEmpty(REQP.MainWindowTitle))
+								if (!string.IsNullOrEmpty(proc.MainWindowTitle))
 								{
 									isWinOK = true;
-									Fonction.LOG(string.Format("Process visible found : {0}.exe ({1}) [PID:{2}]",REQP.ProcessName, REQP.MainWindowTitle, REQP.Id));
+									Fonction.LOG(string.Format("Process visible found : {0}.exe ({1}) [PID:{2}]",proc.ProcessName, proc.MainWindowTitle, proc.Id));
 								}
 							}
 							if (!isWinOK)
