@@ -20,8 +20,6 @@ public sealed class Worker : BackgroundService
     {
         _log.LogInformation("====== NETWORK STARTING (SERVICE) =======");
 
-        var t1 = _downloadpipe.StartDownloadAsync("GarriTixPipe.Agent.Download", stoppingToken);
-
-        return t1;
+        return _downloadpipe.StartDownloadAsync("GarriTixPipe.Agent.Download", stoppingToken);
     }
 }

@@ -46,7 +46,6 @@ public class Downloader
             if (string.IsNullOrWhiteSpace(expectedHashHex) || expectedHashHex.Length != 64 || !expectedHashHex.All(Uri.IsHexDigit))
                 throw new ArgumentException("ExpectedHash must be a 64-char hex SHA-256.", nameof(expectedHashHex));
 
-            var http = _httpNoRedirect;
             var current = new Uri(url, UriKind.Absolute);
 
             int redirectsUsed = 0;
@@ -61,7 +60,7 @@ public class Downloader
                     "[DownloadComplexAsync] GET {url} (redirects={r}/{maxR}, 429={a}/{maxA})",
                     current, redirectsUsed, MaxRedirects, attempts429, MaxAttempts429);
 
-                resp = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
+                resp = await _httpNoRedirect.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
 
                 if (resp.StatusCode == HttpStatusCode.TooManyRequests && attempts429 < MaxAttempts429)
                 {
@@ -102,22 +101,12 @@ public class Downloader
 
                 using var sha = SHA256.Create();
                 var buffer = new byte[80 * 1024];
-
-                long totalBytesRead = 0;
-                var stopwatch = System.Diagnostics.Stopwatch.StartNew();
                 int read;
 
                 while ((read = await src.ReadAsync(buffer.AsMemory(0, buffer.Length), ct)) > 0)
                 {
                     sha.TransformBlock(buffer, 0, read, null, 0);
                     await dst.WriteAsync(buffer.AsMemory(0, read), ct);
-                    totalBytesRead += read;
-
-                    if (stopwatch.ElapsedMilliseconds >= 500)
-                    {
-                        _ = totalBytesRead / (1024.0 * 1024.0);
-                        stopwatch.Restart();
-                    }
                 }
 
                 sha.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
@@ -156,13 +145,12 @@ public class Downloader
             if (string.IsNullOrWhiteSpace(outputPath))
                 throw new ArgumentException("outputPath is required", nameof(outputPath));
 
-            var http = _httpDefault;
             int attempt = 1;
 
             while (true)
             {
                 _log.LogInformation("[DownloadSimpleAsync] GET {url} to {outputPath} (attempt {attempt}/{max})", url, outputPath, attempt, MaxAttempts429);
-                using var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
+                using var resp = await _httpDefault.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
 
                 if (resp.StatusCode == HttpStatusCode.TooManyRequests && attempt < MaxAttempts429)
                 {
@@ -198,13 +186,12 @@ public class Downloader
             if (string.IsNullOrWhiteSpace(url))
                 throw new ArgumentException("url is required", nameof(url));
 
-            var http   = _httpDefault;
             int attempt = 1;
 
             while (true)
             {
                 _log.LogInformation("[DownloadJsonAsync] GET {url} (attempt {attempt}/{max})", url, attempt, MaxAttempts429);
-                using var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
+                using var resp = await _httpDefault.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
 
                 if (resp.StatusCode == HttpStatusCode.TooManyRequests && attempt < MaxAttempts429)
                 {
