@@ -33,15 +33,15 @@ namespace GarriTix.Agent.Shared.Ipc
 			// Header and payload share one buffer so a single write sends the whole frame. Every
 			// byte is overwritten, so skipping zeroing is harmless. Example: a 300-byte payload
 			// gives 304 bytes, header 2C 01 00 00.
-			byte[] lenBytes = GC.AllocateUninitializedArray<byte>(len + 4, false);
-			lenBytes[0] = (byte)len;
-			lenBytes[1] = (byte)(len >> 8);
-			lenBytes[2] = (byte)(len >> 16);
-			lenBytes[3] = (byte)(len >> 24);
+			byte[] frame = GC.AllocateUninitializedArray<byte>(len + 4, false);
+			frame[0] = (byte)len;
+			frame[1] = (byte)(len >> 8);
+			frame[2] = (byte)(len >> 16);
+			frame[3] = (byte)(len >> 24);
 
-			Buffer.BlockCopy(bytes, 0, lenBytes, 4, len);
+			Buffer.BlockCopy(bytes, 0, frame, 4, len);
 
-			await s.WriteAsync(lenBytes, ct);
+			await s.WriteAsync(frame, ct);
 			await s.FlushAsync(ct);
 		}
 

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using System.Diagnostics;
 using System.IO.Pipes;
 using System.Security.Principal;
 using System.Text.Json;
@@ -37,14 +36,13 @@ public class PipeClient
     /// Sends a ServerRequest to the named pipe and waits for a ServerResponse.
     /// Supports framed JSON protocol (length-prefix + polymorphic JSON).
     /// </summary>
-    /// <param name="pipeName">IPC pipe name (e.g. "GarriTix.Network.Pipe")</param>
+    /// <param name="pipeName">IPC pipe name (e.g. "GarriTixPipe.Agent.Download")</param>
     /// <param name="req">Request object to send</param>
     /// <param name="ct">CancellationToken</param>
     /// <returns>The received ServerResponse</returns>
     public async Task<ServerResponse> RoundTripAsync(string pipeName, ServerRequest req, CancellationToken ct)
     {
         _log.LogInformation("[RoundTripAsync] Connect pipe {pipe} - Request {kind}", pipeName, req.Kind);
-        var sw=Stopwatch.StartNew();
 
         // Identification level lets the server learn the caller's identity without acting as it.
         await using var client = new NamedPipeClientStream(
@@ -63,7 +61,7 @@ public class PipeClient
             // A null frame is turned into an error so callers never receive a null response.
             if (resp is null)
                 throw new InvalidDataException("IPC returned null ServerResponse.");
-            return resp!;
+            return resp;
         }
         catch (TimeoutException ex)
         {

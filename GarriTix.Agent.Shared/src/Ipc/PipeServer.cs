@@ -87,7 +87,7 @@ public class PipeServer
     /// The server runs continuously until the provided <paramref name="ct"/> token
     /// is cancelled (e.g., during service shutdown or deinitialisation).
     /// </summary>
-    /// <param name="pipeName">Name of the Named Pipe used for communication (e.g. "GarriTix.Network.Pipe").</param>
+    /// <param name="pipeName">Name of the Named Pipe used for communication (e.g. "GarriTixPipe.Agent.Download").</param>
     /// <param name="audience">AuthenticatedUsers for all - SystemOnly for service only</param>
     /// <param name="handleClientAsync">
     /// Callback invoked for each client connection.

@@ -13,7 +13,7 @@ namespace GarriTix.Agent.Shared.Log
 			string message = logEvent.RenderMessage();
 			if (logEvent.Exception != null)
 			{
-				message = message + Environment.NewLine + (logEvent.Exception?.ToString());
+				message = message + Environment.NewLine + logEvent.Exception;
 			}
 
 			// A string property renders with surrounding quotes, hence the Trim. Without a
@@ -37,7 +37,6 @@ namespace GarriTix.Agent.Shared.Log
 			output.Write($"<![LOG[{EscapeForCmTrace(message)}]LOG]!>" + $"<time=\"{time}\" date=\"{date}\" component=\"{EscapeAttr(component)}\" context=\"\" type=\"{type}\" thread=\"{thread}\">\r\n");
 		}
 
-		// ── Helpers existants ──────────────────────────────────────────────
 		// EscapeForCmTrace() → échappe le corps du message (entre <![LOG[ et ]LOG]!>)
 		// EscapeAttr()       → échappe les valeurs attributs (component)
 		private static string EscapeForCmTrace(string s)
