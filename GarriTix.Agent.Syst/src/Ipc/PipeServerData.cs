@@ -52,7 +52,7 @@ public class PipeServerData
     {
         _log.LogInformation("[HandleDataClientAsync] Processing request {kind}", req?.Kind ?? "null");
 
-        object obj;
+        object response;
 
         try
         {
@@ -62,14 +62,14 @@ public class PipeServerData
                     // Each catalog request triggers a quick refresh, including a manifest
                     // download, before the reply is sent.
                     await _refresh.QuickRefreshAsync(ct);
-                    obj = new GetCatalogResponse(_catalogStore.All());
+                    response = new GetCatalogResponse(_catalogStore.All());
                     break;
 
                 case GetPolicyRequest:
                     await _licensevalidator.Licensed();
                     await _policy.ReadGeneralPolicy();
                     
-                    obj = new GetPolicyResponse(new VariablesManifest( 
+                    response = new GetPolicyResponse(new VariablesManifest( 
                         Global.PolicyMode,
                         Global.DesktopShortcut,
                         Global.StartMenuShortcut,
@@ -101,7 +101,7 @@ public class PipeServerData
                         throw new KeyNotFoundException($"Software '{ir.Slug}' not found in catalog.");
                     }
 
-                    obj = new AckResponse(true);
+                    response = new AckResponse(true);
                     break;
 
                 case UninstallRequest ur:
@@ -118,22 +118,22 @@ public class PipeServerData
                         throw new KeyNotFoundException($"Software '{ur.Slug}' not found in catalog.");
                     }
 
-                    obj = new AckResponse(true);
+                    response = new AckResponse(true);
                     break;
 
                 default:
-                    obj = new AckResponse(false, "Unknown request");
+                    response = new AckResponse(false, "Unknown request");
                     break;
             }
         }
         catch (Exception ex)
         {
              _log.LogError("[HandleDataClientAsync] - Error while processing request : {ex}",ex.Message);
-             obj = new AckResponse(false, ex.Message);
+             response = new AckResponse(false, ex.Message);
         }
 
         _log.LogInformation("[HandleDataClientAsync] Sending JSON response");
-        await Framing.WriteAsync(s, obj, ct, _pipeserver.JsonOptions);
+        await Framing.WriteAsync(s, response, ct, _pipeserver.JsonOptions);
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ public class PipeServerEvents
         }
         _log.LogInformation("[HandleEventsClientAsync] client subscribed [{id}]", id);
 
-        // Send the snapshot where it belongs: to this new subscriber.
+        // Send the snapshot to this new subscriber.
         try
         {
             // Copying the values lets ReportAsync change the dictionary while this subscriber is

@@ -32,7 +32,7 @@ public sealed class CheckSig
             {
                 if (resStream == null)
                 {
-                    throw new Exception($"Resource 'manifest-public.pem' not found");
+                    throw new Exception("Resource 'manifest-public.pem' not found");
                 }
 
                 using var reader = new StreamReader(resStream);
@@ -42,18 +42,17 @@ public sealed class CheckSig
             var data = File.ReadAllBytes(dataPath);
             // Line breaks and surrounding whitespace are stripped so that Base64 wrapped over
             // several lines still decodes.
-            var signatureBytes = File.ReadAllText(signaturePath, Encoding.UTF8).Replace("\r", "").Replace("\n", "").Trim();
-            var sigBytes = Convert.FromBase64String(signatureBytes);
+            var signatureBase64 = File.ReadAllText(signaturePath, Encoding.UTF8).Replace("\r", "").Replace("\n", "").Trim();
+            var sigBytes = Convert.FromBase64String(signatureBase64);
 
             using var rsa = RSA.Create();
             rsa.ImportFromPem(pubPem);
 
             // The signature must be RSA with PKCS#1 v1.5 padding over the SHA-256 hash of the raw
             // data bytes.
-            bool result = rsa.VerifyData(data, sigBytes,
-                                         HashAlgorithmName.SHA256,
-                                         RSASignaturePadding.Pkcs1);
-            return result;
+            return rsa.VerifyData(data, sigBytes,
+                                  HashAlgorithmName.SHA256,
+                                  RSASignaturePadding.Pkcs1);
         }
         catch(Exception ex)
         {

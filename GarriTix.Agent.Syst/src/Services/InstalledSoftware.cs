@@ -185,11 +185,11 @@ public sealed class InstalledSoftware
                 }
                 if (!nameMatch) continue;
 
-                // The package version parts are unsigned; each one is cast to int for
+                // The package version parts are unsigned 16-bit numbers, which widen to int for
                 // System.Version.
                 var v = new Version(
-                    (int)id.Version.Major, (int)id.Version.Minor,
-                    (int)id.Version.Build, (int)id.Version.Revision);
+                    id.Version.Major, id.Version.Minor,
+                    id.Version.Build, id.Version.Revision);
 
                 if (best == null || v > best)
                     best = v;

@@ -94,12 +94,12 @@ namespace GarriTix.Agent.Syst.Services
                     if (key.GetValue("DesktopShortcut") is int s)
                     {
                         if (s == 1)
-                            _log.LogInformation($"[ReadGeneralPolicy] DesktopShortcut = {{desktopshortcut}} (Create shortcut)", s);
+                            _log.LogInformation("[ReadGeneralPolicy] DesktopShortcut = {desktopshortcut} (Create shortcut)", s);
                         else if (s == 0)
-                            _log.LogInformation($"[ReadGeneralPolicy] DesktopShortcut = {{desktopshortcut}} (Do not create shortcut)", s);
+                            _log.LogInformation("[ReadGeneralPolicy] DesktopShortcut = {desktopshortcut} (Do not create shortcut)", s);
                         else
                         {
-                            _log.LogWarning($"[ReadGeneralPolicy] DesktopShortcut = {{DefaultDesktopShortcut}} (DesktopShortcut property value {{desktopshortcut}} is invalid, using default value).", Global.DefaultDesktopShortcut, s);
+                            _log.LogWarning("[ReadGeneralPolicy] DesktopShortcut = {DefaultDesktopShortcut} (DesktopShortcut property value {desktopshortcut} is invalid, using default value).", Global.DefaultDesktopShortcut, s);
                             s = Global.DefaultDesktopShortcut;
                         }
                         Global.DesktopShortcut = s;
@@ -107,7 +107,7 @@ namespace GarriTix.Agent.Syst.Services
                     }
                     else
                     {
-                        _log.LogInformation($"[ReadGeneralPolicy] DesktopShortcut = {{DefaultDesktopShortcut}} (DesktopShortcut property not found, using default value)).", Global.DefaultDesktopShortcut);
+                        _log.LogInformation("[ReadGeneralPolicy] DesktopShortcut = {DefaultDesktopShortcut} (DesktopShortcut property not found, using default value)).", Global.DefaultDesktopShortcut);
                         Global.DesktopShortcut = Global.DefaultDesktopShortcut;
                     }
                 }
@@ -115,7 +115,7 @@ namespace GarriTix.Agent.Syst.Services
                 {
                     // This branch also runs when the policy key is missing, not just when the mode
                     // is disabled.
-                    _log.LogInformation($"[ReadGeneralPolicy] DesktopShortcut = {{DefaultDesktopShortcut}} (PolicyMode is Disabled, using default value).", Global.DefaultDesktopShortcut);
+                    _log.LogInformation("[ReadGeneralPolicy] DesktopShortcut = {DefaultDesktopShortcut} (PolicyMode is Disabled, using default value).", Global.DefaultDesktopShortcut);
                     Global.DesktopShortcut = Global.DefaultDesktopShortcut;
                 }
 
@@ -127,25 +127,25 @@ namespace GarriTix.Agent.Syst.Services
                     if (key.GetValue("StartMenuShortcut") is int s)
                     {
                         if (s == 1)
-                            _log.LogInformation($"[ReadGeneralPolicy] StartMenuShortcut = {{startmenushortcut}} (Create shortcut)", s);
+                            _log.LogInformation("[ReadGeneralPolicy] StartMenuShortcut = {startmenushortcut} (Create shortcut)", s);
                         else if (s == 0)
-                            _log.LogInformation($"[ReadGeneralPolicy] StartMenuShortcut = {{startmenushortcut}} (Do not create shortcut)", s);
+                            _log.LogInformation("[ReadGeneralPolicy] StartMenuShortcut = {startmenushortcut} (Do not create shortcut)", s);
                         else
                         {
-                            _log.LogWarning($"[ReadGeneralPolicy] StartMenuShortcut = {{DefaultStartMenuShortcut}} (StartMenuShortcut property value {{startmenushortcut}} is invalid, using default value).", Global.DefaultStartMenuShortcut, s);
+                            _log.LogWarning("[ReadGeneralPolicy] StartMenuShortcut = {DefaultStartMenuShortcut} (StartMenuShortcut property value {startmenushortcut} is invalid, using default value).", Global.DefaultStartMenuShortcut, s);
                             s = Global.DefaultStartMenuShortcut;
                         }
                         Global.StartMenuShortcut = s;
                     }
                     else
                     {
-                        _log.LogInformation($"[ReadGeneralPolicy] StartMenuShortcut = {{DefaultStartMenuShortcut}} (StartMenuShortcut property not found, using default value)).", Global.DefaultStartMenuShortcut);
+                        _log.LogInformation("[ReadGeneralPolicy] StartMenuShortcut = {DefaultStartMenuShortcut} (StartMenuShortcut property not found, using default value)).", Global.DefaultStartMenuShortcut);
                         Global.StartMenuShortcut = Global.DefaultStartMenuShortcut;
                     }
                 }
                 else
                 {
-                    _log.LogInformation($"[ReadGeneralPolicy] StartMenuShortcut = {{DefaultStartMenuShortcut}} (PolicyMode is Disabled, using default value).", Global.DefaultStartMenuShortcut);
+                    _log.LogInformation("[ReadGeneralPolicy] StartMenuShortcut = {DefaultStartMenuShortcut} (PolicyMode is Disabled, using default value).", Global.DefaultStartMenuShortcut);
                     Global.StartMenuShortcut = Global.DefaultStartMenuShortcut;
                 }
 
@@ -157,10 +157,10 @@ namespace GarriTix.Agent.Syst.Services
                     if (key.GetValue("ManifestUrl") is string s)
                     {
                         if (s.Trim().StartsWith("http://") || s.Trim().StartsWith("https://"))
-                            _log.LogInformation($"[ReadGeneralPolicy] ManifestUrl = {{manifesturl}}", s.Trim());
+                            _log.LogInformation("[ReadGeneralPolicy] ManifestUrl = {manifesturl}", s.Trim());
                         else
                         {
-                            _log.LogWarning($"[ReadGeneralPolicy] ManifestUrl = {{DefaultManifestUrl}} (ManifestUrl property value {{manifesturl}} is invalid. It should start with http:// or https://, using default value).", Global.DefaultManifestUrl, s);
+                            _log.LogWarning("[ReadGeneralPolicy] ManifestUrl = {DefaultManifestUrl} (ManifestUrl property value {manifesturl} is invalid. It should start with http:// or https://, using default value).", Global.DefaultManifestUrl, s);
                             s = Global.DefaultManifestUrl;
                         }
                         // The default is trimmed too when it replaced an invalid value.
@@ -169,13 +169,13 @@ namespace GarriTix.Agent.Syst.Services
                     }
                     else
                     {
-                        _log.LogInformation($"[ReadGeneralPolicy] ManifestUrl = {{DefaultManifestUrl}} (ManifestUrl property not found, using default value).", Global.DefaultManifestUrl);
+                        _log.LogInformation("[ReadGeneralPolicy] ManifestUrl = {DefaultManifestUrl} (ManifestUrl property not found, using default value).", Global.DefaultManifestUrl);
                         Global.ManifestUrl = Global.DefaultManifestUrl;
                     }
                 }
                 else
                 {
-                    _log.LogInformation($"[ReadGeneralPolicy] ManifestUrl = {{DefaultManifestUrl}} (PolicyMode is Disabled, using default value).", Global.DefaultManifestUrl);
+                    _log.LogInformation("[ReadGeneralPolicy] ManifestUrl = {DefaultManifestUrl} (PolicyMode is Disabled, using default value).", Global.DefaultManifestUrl);
                     Global.ManifestUrl = Global.DefaultManifestUrl;
                 }
 
@@ -187,10 +187,10 @@ namespace GarriTix.Agent.Syst.Services
                     if (key.GetValue("DownloadBaseUrl") is string s)
                     {
                         if (s.Trim().StartsWith("http://") || s.Trim().StartsWith("https://"))
-                            _log.LogInformation($"[ReadGeneralPolicy] DownloadBaseUrl = {{downloadbaseurl}}", s.Trim());
+                            _log.LogInformation("[ReadGeneralPolicy] DownloadBaseUrl = {downloadbaseurl}", s.Trim());
                         else
                         {
-                            _log.LogWarning($"[ReadGeneralPolicy] DownloadBaseUrl = {{DefaultDownloadBaseUrl}} (DownloadBaseUrl property value {{downloadbaseurl}} is invalid. It should start with http:// or https://, using default value).", Global.DefaultDownloadBaseUrl, s);
+                            _log.LogWarning("[ReadGeneralPolicy] DownloadBaseUrl = {DefaultDownloadBaseUrl} (DownloadBaseUrl property value {downloadbaseurl} is invalid. It should start with http:// or https://, using default value).", Global.DefaultDownloadBaseUrl, s);
                             s = Global.DefaultDownloadBaseUrl;
                         }
                         Global.DownloadBaseUrl = s.Trim();
@@ -198,13 +198,13 @@ namespace GarriTix.Agent.Syst.Services
                     }
                     else
                     {
-                        _log.LogInformation($"[ReadGeneralPolicy] DownloadBaseUrl = {{DefaultDownloadBaseUrl}} (DownloadBaseUrl property not found, using default value).", Global.DefaultDownloadBaseUrl);
+                        _log.LogInformation("[ReadGeneralPolicy] DownloadBaseUrl = {DefaultDownloadBaseUrl} (DownloadBaseUrl property not found, using default value).", Global.DefaultDownloadBaseUrl);
                         Global.DownloadBaseUrl = Global.DefaultDownloadBaseUrl;
                     }
                 }
                 else
                 {
-                    _log.LogInformation($"[ReadGeneralPolicy] DownloadBaseUrl = {{DefaultDownloadBaseUrl}} (PolicyMode is Disabled, using default value).", Global.DefaultDownloadBaseUrl);
+                    _log.LogInformation("[ReadGeneralPolicy] DownloadBaseUrl = {DefaultDownloadBaseUrl} (PolicyMode is Disabled, using default value).", Global.DefaultDownloadBaseUrl);
                     Global.DownloadBaseUrl = Global.DefaultDownloadBaseUrl;
                 }
 
@@ -218,10 +218,10 @@ namespace GarriTix.Agent.Syst.Services
                         // The bounds are inclusive, from 10 minutes up to 1440 minutes (one day).
                         // Values of 0 or 1441 use the default.
                         if (s >= 10 && s <= 1440)
-                            _log.LogInformation($"[ReadGeneralPolicy] RefreshDelayMinutes = {{refreshdelayminutes}}", s);
+                            _log.LogInformation("[ReadGeneralPolicy] RefreshDelayMinutes = {refreshdelayminutes}", s);
                         else
                         {
-                            _log.LogWarning($"[ReadGeneralPolicy] RefreshDelayMinutes = {{DefaultRefreshDelayMinutes}} (RefreshDelayMinutes property value {{refreshdelayminutes}} is out of range (10-1440), using default value).", Global.DefaultRefreshDelayMinutes, s);
+                            _log.LogWarning("[ReadGeneralPolicy] RefreshDelayMinutes = {DefaultRefreshDelayMinutes} (RefreshDelayMinutes property value {refreshdelayminutes} is out of range (10-1440), using default value).", Global.DefaultRefreshDelayMinutes, s);
                             s = Global.DefaultRefreshDelayMinutes;
                         }
                         Global.RefreshDelayMinutes = s;
@@ -229,13 +229,13 @@ namespace GarriTix.Agent.Syst.Services
                     }
                     else
                     {
-                        _log.LogInformation($"[ReadGeneralPolicy] RefreshDelayMinutes = {{DefaultRefreshDelayMinutes}} (RefreshDelayMinutes property not found, using default value).", Global.DefaultRefreshDelayMinutes);
+                        _log.LogInformation("[ReadGeneralPolicy] RefreshDelayMinutes = {DefaultRefreshDelayMinutes} (RefreshDelayMinutes property not found, using default value).", Global.DefaultRefreshDelayMinutes);
                         Global.RefreshDelayMinutes = Global.DefaultRefreshDelayMinutes;
                     }
                 }
                 else
                 {
-                    _log.LogInformation($"[ReadGeneralPolicy] RefreshDelayMinutes = {{DefaultRefreshDelayMinutes}} (PolicyMode is Disabled, using default value).", Global.DefaultRefreshDelayMinutes);
+                    _log.LogInformation("[ReadGeneralPolicy] RefreshDelayMinutes = {DefaultRefreshDelayMinutes} (PolicyMode is Disabled, using default value).", Global.DefaultRefreshDelayMinutes);
                     Global.RefreshDelayMinutes = Global.DefaultRefreshDelayMinutes;
                 }
 
@@ -251,10 +251,10 @@ namespace GarriTix.Agent.Syst.Services
                         // The comparison ignores case, but the string is stored exactly as read.
                         // For example, "available" is kept in lower case.
                         if (s.ToUpperInvariant() == "AVAILABLE" || s.ToUpperInvariant() == "NOTAVAILABLE")
-                            _log.LogInformation($"[ReadGeneralPolicy] DefaultDeployment = {{defaultdeployment}}", s);
+                            _log.LogInformation("[ReadGeneralPolicy] DefaultDeployment = {defaultdeployment}", s);
                         else
                         {
-                            _log.LogWarning($"[ReadGeneralPolicy] DefaultDeployment = {{DefaultDefaultDeployment}} (DefaultDeployment property value {{defaultdeployment}} is invalid, using default value).", Global.DefaultDefaultDeployment, s);
+                            _log.LogWarning("[ReadGeneralPolicy] DefaultDeployment = {DefaultDefaultDeployment} (DefaultDeployment property value {defaultdeployment} is invalid, using default value).", Global.DefaultDefaultDeployment, s);
                             // The fallback default is stored unchecked.
                             s = Global.DefaultDefaultDeployment;
                         }
@@ -262,13 +262,13 @@ namespace GarriTix.Agent.Syst.Services
                     }
                     else
                     {
-                        _log.LogInformation($"[ReadGeneralPolicy] DefaultDeployment = {{DefaultDefaultDeployment}} (DefaultDeployment property not found, using default value).", Global.DefaultDefaultDeployment);
+                        _log.LogInformation("[ReadGeneralPolicy] DefaultDeployment = {DefaultDefaultDeployment} (DefaultDeployment property not found, using default value).", Global.DefaultDefaultDeployment);
                         Global.DefaultDeployment = Global.DefaultDefaultDeployment;
                     }
                 }
                 else
                 {
-                    _log.LogInformation($"[ReadGeneralPolicy] DefaultDeployment = {{DefaultDefaultDeployment}} (PolicyMode is Disabled, using default value).", Global.DefaultDefaultDeployment);
+                    _log.LogInformation("[ReadGeneralPolicy] DefaultDeployment = {DefaultDefaultDeployment} (PolicyMode is Disabled, using default value).", Global.DefaultDefaultDeployment);
                     Global.DefaultDeployment = Global.DefaultDefaultDeployment;
                 }
                 _log.LogDebug("[ReadGeneralPolicy] End.");

@@ -87,7 +87,7 @@ namespace GarriTix.Agent.Syst.Services
             await _policyReader.ReadGeneralPolicy();
             await DesktopShortcutManagement(ct);
             await StartMenuShortcutManagement(ct);
-            await GetSotwareCatalogAsync(ct);
+            await GetSoftwareCatalogAsync(ct);
         }
 
         /// <summary>
@@ -171,11 +171,11 @@ namespace GarriTix.Agent.Syst.Services
         /// Any failure in this method, but a logo's download, leaves the catalog empty, so callers
         /// never see a half-updated catalog.
         /// </summary>
-        public async Task GetSotwareCatalogAsync(CancellationToken ct)
+        public async Task GetSoftwareCatalogAsync(CancellationToken ct)
         {
             try
             {
-                    _log.LogInformation("[GetSotwareCatalogAsync] Download Manifest : '{Url}'",Global.ManifestUrl);
+                    _log.LogInformation("[GetSoftwareCatalogAsync] Download Manifest : '{Url}'",Global.ManifestUrl);
                     
                     // A random base name keeps the .json and .sig pair together and avoids clashes
                     // with overlapping refreshes in the same directory.
@@ -223,13 +223,13 @@ namespace GarriTix.Agent.Syst.Services
                                               && s.ValueKind == System.Text.Json.JsonValueKind.String
                                               ? s.GetString()!
                                               : "?";
-                                _log.LogWarning("[GetSotwareCatalogAsync] Software skipped (invalid JSON): Slug='{Slug}' - {Message}",slug, ex.Message);
+                                _log.LogWarning("[GetSoftwareCatalogAsync] Software skipped (invalid JSON): Slug='{Slug}' - {Message}",slug, ex.Message);
                             }
                         }
 
                         if (skipped > 0)
                         {
-                            _log.LogWarning("[GetSotwareCatalogAsync] {Skipped} software(s) skipped out of {Total}",skipped, doc.RootElement.GetArrayLength());
+                            _log.LogWarning("[GetSoftwareCatalogAsync] {Skipped} software(s) skipped out of {Total}",skipped, doc.RootElement.GetArrayLength());
                         }
 
                         // The stored catalog is replaced only after every entry has been parsed.
@@ -244,7 +244,7 @@ namespace GarriTix.Agent.Syst.Services
                             File.Delete(tempPathSig);
                     }
 
-                    _log.LogInformation("[GetSotwareCatalogAsync] Catalogue = {count} softwares",_catalogStore.All().Count);
+                    _log.LogInformation("[GetSoftwareCatalogAsync] Catalogue = {count} softwares",_catalogStore.All().Count);
                     foreach(var soft in _catalogStore.All())
                     {
                         // A null detection result means "Not Found" with an empty version.
@@ -261,7 +261,7 @@ namespace GarriTix.Agent.Syst.Services
                     // run.
                     await _policyReader.ReadSoftwarePolicy();
 
-                    _log.LogInformation("[GetSotwareCatalogAsync] Start downloading svg logo");
+                    _log.LogInformation("[GetSoftwareCatalogAsync] Start downloading svg logo");
                     string pathLogoSVGDir = Path.Combine(Global.DataPath, "LogoSVG");
                     Directory.CreateDirectory(pathLogoSVGDir);
 
@@ -279,7 +279,7 @@ namespace GarriTix.Agent.Syst.Services
                             await Task.Delay(50, ct);
                             // A logo that fails to download is left out; the catalog stays.
                             try { await _downloadpipe.RequestDownloadSimpleAsync(url, outputPath, ct); }
-                            catch (InvalidOperationException ex) { _log.LogWarning(ex, "[GetSotwareCatalogAsync] Logo not downloaded for {Slug}", software.Slug); }
+                            catch (InvalidOperationException ex) { _log.LogWarning(ex, "[GetSoftwareCatalogAsync] Logo not downloaded for {Slug}", software.Slug); }
                         }
                     }
 
@@ -292,13 +292,13 @@ namespace GarriTix.Agent.Syst.Services
                 // A timeout is taken to mean the download service did not answer, so no service
                 // status query is made.
                 _catalogStore.Reset(new System.Collections.Generic.List<SoftwareManifest>());
-                _log.LogError(ex,"[GetSotwareCatalogAsync] IPC timeout");
+                _log.LogError(ex,"[GetSoftwareCatalogAsync] IPC timeout");
                 await _eventspipe.ReportAsync(new StatusEvent("General", "Catalog", "GarriTix Network service is not running", false, "Error"), ct);
             }
             catch (InvalidOperationException ex)
             {
                 _catalogStore.Reset(new System.Collections.Generic.List<SoftwareManifest>());
-                _log.LogError(ex,"[GetSotwareCatalogAsync] Download error");
+                _log.LogError(ex,"[GetSoftwareCatalogAsync] Download error");
                 string message;
                 string level;
 
@@ -319,7 +319,7 @@ namespace GarriTix.Agent.Syst.Services
             catch (Exception ex)
             {
                 _catalogStore.Reset(new System.Collections.Generic.List<SoftwareManifest>());
-                _log.LogError(ex,"[GetSotwareCatalogAsync] Unexpected error");
+                _log.LogError(ex,"[GetSoftwareCatalogAsync] Unexpected error");
                 await _eventspipe.ReportAsync(new StatusEvent("General", "Catalog", "Error sync catalog", false, "Info"), ct);
             }
         }
