@@ -199,85 +199,84 @@ namespace GarriTix.Agent.UI.ViewModels
         
         
         public async Task StartEventsListenerAsync()
-               {
-                   if (_eventsStarted)
-                       return;
-                   _eventsStarted = true;
-                   _log.LogInformation("[MainViewModel] Start ListenEventsStatusAsync (after first load)");
-                   // Started without await: the listener runs in the background for the app's
-                   // lifetime until _cts is cancelled. The flag keeps a second call from opening a
-                   // second listener.
-                   _eventspipe.ListenEventsStatusAsync(_cts.Token);
-                   await Task.CompletedTask;
-               }
+        {
+            if (_eventsStarted)
+                return;
+            _eventsStarted = true;
+            _log.LogInformation("[MainViewModel] Start ListenEventsStatusAsync (after first load)");
+            // Started without await: the listener runs in the background for the app's
+            // lifetime until _cts is cancelled. The flag keeps a second call from opening a
+            // second listener.
+            _eventspipe.ListenEventsStatusAsync(_cts.Token);
+            await Task.CompletedTask;
+        }
 
         public async Task LoadAsync()
         {
-            
-                        IsBusy = true;
-                        StatusUI = "Loading…";
-                        // Events arriving from here until the catalogue is ready are queued.
-                        _catalogReady = false;
-                        _log.LogInformation("[LoadAsync] Start");
-                        try
-                        {
-                            _log.LogInformation("[LoadAsync] Ask GetPolicyAsync");
-                            _policy = await _datapipe.GetPolicyAsync(CancellationToken.None);
-            
-                            // Logs every policy property through reflection, so new policy fields
-                            // show up in the log without changing this code.
-                            foreach (var mp in typeof(VariablesManifest).GetProperties())
-                            {
-                                var value = mp.GetValue(_policy);
-                                _log.LogInformation("[LoadAsync] Policy {prop} = {val}", mp.Name, value);
-                            }
-                            
-                            _log.LogInformation("[LoadAsync] Ask GetCatalogAsync");
-                            var list = await _datapipe.GetCatalogAsync(CancellationToken.None);
-            
-                            _log.LogInformation("[LoadAsync] Received {count} softwares", list.Count);
-            
-                            // An empty catalogue still marks the catalogue ready and flushes the
-                            // queue, otherwise queued events would wait forever. _all is emptied
-                            // too, so a later filter does not bring back the previous list.
-                            if (list.Count == 0)
-                            {
-                                _all = Array.Empty<SoftwareManifest>();
-                                SoftwaresWPF.Clear();
-                                StatusUI = "No software available";
-                                _catalogReady = true;
-                                FlushPendingEvents();
-                                return;
-                            }
-                            
-                            // DEBUG : affiche les soft recuperé                    
-                            foreach (var s in list)
-                                _log.LogDebug("[LoadAsync] Software {Slug} - {TargetVersion} - {CurrentInstallStatus} - {Deployment}", s.Slug, s.TargetVersion, s.CurrentInstallStatus, s.Deployment);
-                                        
-                            // Sorted once here, so each ApplyFilter call keeps this order.
-                            _all = list.OrderBy(s => s.Slug, StringComparer.CurrentCultureIgnoreCase).ToArray();
-                
-                            // Apply in UI thread
-                            ApplyFilter();
-                            // The ready flag is set only after rows exist, so replayed events can
-                            // find their items.
-                            _catalogReady = true;
-                            FlushPendingEvents();
-                            StatusUI = $"{SoftwaresWPF.Count} Apps Loaded";
-                            _log.LogInformation("[LoadAsync] Stop");
-                        }
-                        catch (Exception ex)
-                        {
-                            _log.LogError(ex, "[LoadAsync] Failed");
-                            StatusUI = "Error : " + ex.Message;
-                            // The rows already shown stay, so queued events are replayed on them.
-                            _catalogReady = true;
-                            FlushPendingEvents();
-                        }
-                        finally
-                        {
-                            IsBusy = false;
-                        }
+            IsBusy = true;
+            StatusUI = "Loading…";
+            // Events arriving from here until the catalogue is ready are queued.
+            _catalogReady = false;
+            _log.LogInformation("[LoadAsync] Start");
+            try
+            {
+                _log.LogInformation("[LoadAsync] Ask GetPolicyAsync");
+                _policy = await _datapipe.GetPolicyAsync(CancellationToken.None);
+
+                // Logs every policy property through reflection, so new policy fields
+                // show up in the log without changing this code.
+                foreach (var mp in typeof(VariablesManifest).GetProperties())
+                {
+                    var value = mp.GetValue(_policy);
+                    _log.LogInformation("[LoadAsync] Policy {prop} = {val}", mp.Name, value);
+                }
+
+                _log.LogInformation("[LoadAsync] Ask GetCatalogAsync");
+                var list = await _datapipe.GetCatalogAsync(CancellationToken.None);
+
+                _log.LogInformation("[LoadAsync] Received {count} softwares", list.Count);
+
+                // An empty catalogue still marks the catalogue ready and flushes the
+                // queue, otherwise queued events would wait forever. _all is emptied
+                // too, so a later filter does not bring back the previous list.
+                if (list.Count == 0)
+                {
+                    _all = Array.Empty<SoftwareManifest>();
+                    SoftwaresWPF.Clear();
+                    StatusUI = "No software available";
+                    _catalogReady = true;
+                    FlushPendingEvents();
+                    return;
+                }
+
+                // DEBUG : affiche les soft recuperé                    
+                foreach (var s in list)
+                    _log.LogDebug("[LoadAsync] Software {Slug} - {TargetVersion} - {CurrentInstallStatus} - {Deployment}", s.Slug, s.TargetVersion, s.CurrentInstallStatus, s.Deployment);
+
+                // Sorted once here, so each ApplyFilter call keeps this order.
+                _all = list.OrderBy(s => s.Slug, StringComparer.CurrentCultureIgnoreCase).ToArray();
+
+                // Apply in UI thread
+                ApplyFilter();
+                // The ready flag is set only after rows exist, so replayed events can
+                // find their items.
+                _catalogReady = true;
+                FlushPendingEvents();
+                StatusUI = $"{SoftwaresWPF.Count} Apps Loaded";
+                _log.LogInformation("[LoadAsync] Stop");
+            }
+            catch (Exception ex)
+            {
+                _log.LogError(ex, "[LoadAsync] Failed");
+                StatusUI = "Error : " + ex.Message;
+                // The rows already shown stay, so queued events are replayed on them.
+                _catalogReady = true;
+                FlushPendingEvents();
+            }
+            finally
+            {
+                IsBusy = false;
+            }
         }
 
         private void FlushPendingEvents()
