@@ -67,7 +67,7 @@ namespace GarriTix.Agent.UI
             var logDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarriTix", "Agent", "Logs");
             // The dash before the extension is where the Day rolling interval inserts the date, so
             // each day gets its own file.
-            var logPath = Path.Combine(logDir, $"ui-.log");
+            var logPath = Path.Combine(logDir, "ui-.log");
             Directory.CreateDirectory(logDir);
             // With daily rolling, about ten days of UI logs are kept. Older files are deleted by
             // the sink.

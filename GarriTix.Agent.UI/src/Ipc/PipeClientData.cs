@@ -20,41 +20,41 @@ public class PipeClientData
 
   public async Task<ICollection<SoftwareManifest>> GetCatalogAsync(CancellationToken ct)
   {
-    ServerResponse Response = await RoundTripAsync(new GetCatalogRequest(), ct);
-    if (Response is GetCatalogResponse catalog)
+    ServerResponse response = await RoundTripAsync(new GetCatalogRequest(), ct);
+    if (response is GetCatalogResponse catalog)
     {
       _log.LogInformation("[GetCatalogAsync] Response ok");
       return catalog.Softwares;
     }
 
     // An AckResponse with Ok set here falls through and is reported as an unexpected type.
-    if (Response is AckResponse ack && !Response.Ok)
+    if (response is AckResponse ack && !response.Ok)
     {
       _log.LogError("[GetCatalogAsync] Agent returned error: {Error}", ack.Error);
       throw new InvalidOperationException("Agent error: " + ack.Error);
     }
 
-    _log.LogError("[GetCatalogAsync] Unexpected response type: {Type}", Response.GetType().Name);
-    throw new InvalidOperationException($"[GetCatalogAsync] Unexpected response '{Response.GetType().Name}' from the agent.");
+    _log.LogError("[GetCatalogAsync] Unexpected response type: {Type}", response.GetType().Name);
+    throw new InvalidOperationException($"[GetCatalogAsync] Unexpected response '{response.GetType().Name}' from the agent.");
   }
 
   public async Task<VariablesManifest> GetPolicyAsync(CancellationToken ct)
   {
-    ServerResponse Response = await RoundTripAsync(new GetPolicyRequest(), ct);
-    if (Response is GetPolicyResponse policy)
+    ServerResponse response = await RoundTripAsync(new GetPolicyRequest(), ct);
+    if (response is GetPolicyResponse policy)
     {
       _log.LogInformation("[GetPolicyAsync] Response ok");
       return policy.Config;
     }
 
-    if (Response is AckResponse ack && !Response.Ok)
+    if (response is AckResponse ack && !response.Ok)
     {
       _log.LogError("[GetPolicyAsync] Agent returned error: {Error}", ack.Error);
       throw new InvalidOperationException("Agent error: " + ack.Error);
     }
 
-    _log.LogError("[GetPolicyAsync] Unexpected response type: {Type}", Response.GetType().Name);
-    throw new InvalidOperationException($"[GetPolicyAsync] Unexpected response '{Response.GetType().Name}' from the agent.");
+    _log.LogError("[GetPolicyAsync] Unexpected response type: {Type}", response.GetType().Name);
+    throw new InvalidOperationException($"[GetPolicyAsync] Unexpected response '{response.GetType().Name}' from the agent.");
   }
 
   public async Task RequestInstallAsync(string slug, CancellationToken ct)

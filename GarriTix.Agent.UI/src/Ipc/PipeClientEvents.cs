@@ -8,7 +8,7 @@ public class PipeClientEvents
 {
   private readonly ILogger<PipeClientEvents> _log;
   private readonly PipeClient _pipe;
-  private readonly string _EventsPipeName = "GarriTixPipe.Agent.Events";
+  private readonly string _eventsPipeName = "GarriTixPipe.Agent.Events";
 
   public event Action<StatusEvent>? OnStatus;
 
@@ -24,11 +24,11 @@ public class PipeClientEvents
   /// </summary>
   public async Task ListenEventsStatusAsync(CancellationToken ct)
   {
-    _log.LogInformation("[ListenEventsStatusAsync] Connect pipe {pipe}", _EventsPipeName);
+    _log.LogInformation("[ListenEventsStatusAsync] Connect pipe {pipe}", _eventsPipeName);
 
     using var client = new NamedPipeClientStream(
       serverName: ".",
-      pipeName: _EventsPipeName,
+      pipeName: _eventsPipeName,
       direction: PipeDirection.InOut,
       options: PipeOptions.Asynchronous,
       impersonationLevel: System.Security.Principal.TokenImpersonationLevel.Identification);

@@ -12,31 +12,31 @@ namespace GarriTix.Agent.UI.Models;
 /// </summary>
 public sealed class SoftwareItemVM : INotifyPropertyChanged
 {
-  private readonly bool _PolicyMode;
+  private readonly bool _policyMode;
   private bool _isLoading;
-  public SoftwareManifest _manifest { get; }
+  public SoftwareManifest Manifest { get; }
 
-  public SoftwareItemVM(SoftwareManifest manifest, bool PolicyMode)
+  public SoftwareItemVM(SoftwareManifest manifest, bool policyMode)
   {
-    _manifest = manifest;
-    _PolicyMode = PolicyMode;
+    Manifest = manifest;
+    _policyMode = policyMode;
   }
 
-  public string Slug => _manifest.Slug;
-  public string Name => _manifest.Name;
-  public string Publisher => _manifest.Publisher;
-  public string Language => _manifest.Language;
-  public string ReleaseDate => _manifest.ReleaseDate;
-  public string Deployment => _manifest.Deployment ?? "";
+  public string Slug => Manifest.Slug;
+  public string Name => Manifest.Name;
+  public string Publisher => Manifest.Publisher;
+  public string Language => Manifest.Language;
+  public string ReleaseDate => Manifest.ReleaseDate;
+  public string Deployment => Manifest.Deployment ?? "";
   /// <summary>
   /// Outside policy mode nothing counts as required, whatever the manifest says.
   /// </summary>
-  public bool IsRequiredPolicy => _PolicyMode && string.Equals(Deployment, "REQUIRED", StringComparison.OrdinalIgnoreCase);
+  public bool IsRequiredPolicy => _policyMode && string.Equals(Deployment, "REQUIRED", StringComparison.OrdinalIgnoreCase);
   /// <summary>
   /// Outside policy mode every item is available; inside it, only Deployment "AVAILABLE" qualifies,
   /// so a null Deployment hides all actions.
   /// </summary>
-  public bool IsAvailablePolicy => !_PolicyMode || string.Equals(Deployment, "AVAILABLE", StringComparison.OrdinalIgnoreCase);
+  public bool IsAvailablePolicy => !_policyMode || string.Equals(Deployment, "AVAILABLE", StringComparison.OrdinalIgnoreCase);
 
   private string _specialLog = string.Empty;
   public string SpecialLog
@@ -52,7 +52,7 @@ public sealed class SoftwareItemVM : INotifyPropertyChanged
       OnPropertyChanged();
     }
   }
-  public string Description => _manifest.Description;
+  public string Description => Manifest.Description;
   /// <summary>
   /// A new stream is built on each read, so each consumer gets its own stream positioned at zero.
   /// Any read failure falls back to an empty 64x64 SVG.
@@ -63,7 +63,7 @@ public sealed class SoftwareItemVM : INotifyPropertyChanged
     {
       try
       {
-        string? LogoSVGFile = "C:\\ProgramData\\GarriTix\\Agent\\LogoSVG\\" + _manifest.Slug + ".svg";
+        string? LogoSVGFile = "C:\\ProgramData\\GarriTix\\Agent\\LogoSVG\\" + Manifest.Slug + ".svg";
         if (File.Exists(LogoSVGFile))
         {
           var bytes = File.ReadAllBytes(LogoSVGFile);
@@ -79,14 +79,14 @@ public sealed class SoftwareItemVM : INotifyPropertyChanged
   }
 
   public bool IsInstalled
-    => string.Equals(_manifest.CurrentInstallStatus, "Installed", StringComparison.OrdinalIgnoreCase);
+    => string.Equals(Manifest.CurrentInstallStatus, "Installed", StringComparison.OrdinalIgnoreCase);
 
   /// <summary>
   /// Any status other than "Not Found" counts as present, including null or statuses other than
   /// "Installed".
   /// </summary>
   public bool IsInstalledAny
-    => !string.Equals(_manifest.CurrentInstallStatus, "Not Found", StringComparison.OrdinalIgnoreCase);
+    => !string.Equals(Manifest.CurrentInstallStatus, "Not Found", StringComparison.OrdinalIgnoreCase);
 
   public bool IsUpToDate
   {
@@ -95,11 +95,11 @@ public sealed class SoftwareItemVM : INotifyPropertyChanged
       if (!IsInstalledAny) return false;
 
       // Type 2 : toujours à jour si détecté
-      if (_manifest.DetectionType == 2) return true;
+      if (Manifest.DetectionType == 2) return true;
 
       // Unparsable versions make the item look out of date, so the update button shows.
-      var currentOk = TryParseVersion(_manifest.CurrentInstallVersion, out var current);
-      var targetOk = TryParseVersion(_manifest.TargetVersion, out var target);
+      var currentOk = TryParseVersion(Manifest.CurrentInstallVersion, out var current);
+      var targetOk = TryParseVersion(Manifest.TargetVersion, out var target);
 
       if (!currentOk) return false; // version locale illisible = considérer pas à jour
       if (!targetOk) return false;  // version cible illisible = pas à jour
@@ -127,13 +127,13 @@ public sealed class SoftwareItemVM : INotifyPropertyChanged
     {
       // Installed with an unreadable version shows the raw installed string; otherwise an outdated
       // item shows "current -> target", e.g. "1.2 -> 1.3".
-      if (!IsInstalledAny) return _manifest.TargetVersion;
+      if (!IsInstalledAny) return Manifest.TargetVersion;
 
-      var curOk = TryParseVersion(_manifest.CurrentInstallVersion, out var current);
-      var tgtOk = TryParseVersion(_manifest.TargetVersion, out var target);
+      var curOk = TryParseVersion(Manifest.CurrentInstallVersion, out var current);
+      var tgtOk = TryParseVersion(Manifest.TargetVersion, out var target);
 
-      if (!curOk || !tgtOk) return _manifest.CurrentInstallVersion;
-      if (Full(current) >= Full(target)) return _manifest.TargetVersion;
+      if (!curOk || !tgtOk) return Manifest.CurrentInstallVersion;
+      if (Full(current) >= Full(target)) return Manifest.TargetVersion;
       return $"{current} -> {target}";
     }
   }
