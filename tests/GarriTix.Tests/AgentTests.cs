@@ -10,7 +10,7 @@ using Xunit;
 
 namespace GarriTix.Tests;
 
-/// <summary>Jobs 4 and 5: the catalogue refresh, answered on the data pipe.</summary>
+/// <summary>The catalogue refresh, answered on the data pipe.</summary>
 public class CatalogTests : AgentHarness
 {
     [Fact]
@@ -50,7 +50,7 @@ public class CatalogTests : AgentHarness
     }
 }
 
-/// <summary>Job 5: the data pipe's rules on install and uninstall requests.</summary>
+/// <summary>The data pipe's rules on install and uninstall requests.</summary>
 public class DataPipeRuleTests : AgentHarness
 {
     [Fact]
@@ -91,7 +91,7 @@ public class DataPipeRuleTests : AgentHarness
     }
 }
 
-/// <summary>Job 7: installs and uninstalls from the data pipe, reported on the events pipe.</summary>
+/// <summary>Installs and uninstalls from the data pipe, reported on the events pipe.</summary>
 public class InstallTests : AgentHarness
 {
     [Fact]
@@ -148,7 +148,7 @@ public class InstallTests : AgentHarness
     }
 }
 
-/// <summary>Job 6: the events pipe.</summary>
+/// <summary>The events pipe.</summary>
 public class EventsPipeTests : AgentHarness
 {
     [Fact]
@@ -169,7 +169,7 @@ public class EventsPipeTests : AgentHarness
     }
 }
 
-/// <summary>Job 4's policy rules, behind the licence that the test grants itself.</summary>
+/// <summary>The policy rules, behind the licence that the test grants itself.</summary>
 public class PolicyTests : AgentHarness
 {
     [Fact]
@@ -212,7 +212,7 @@ public class PolicyTests : AgentHarness
     }
 }
 
-/// <summary>Job 4's install detection, on the registry and AppX stand-ins.</summary>
+/// <summary>Install detection, on the registry and AppX stand-ins.</summary>
 public class DetectionTests : AgentHarness
 {
     private string Detect(int type, string pattern, string target)

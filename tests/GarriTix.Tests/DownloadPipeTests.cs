@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GarriTix.Tests;
 
-/// <summary>Job 3: the network service's download pipe, over a real pipe and a local HTTP server.</summary>
+/// <summary>The network service's download pipe, over a real pipe and a local HTTP server.</summary>
 public sealed class DownloadPipeTests : IAsyncLifetime
 {
     private const string Pipe = "GarriTixTest.Download";

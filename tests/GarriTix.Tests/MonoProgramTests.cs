@@ -3,7 +3,7 @@ using Xunit;
 
 namespace GarriTix.Tests;
 
-/// <summary>Jobs 1 and 2: the built net48 exes, run with mono in a temporary copy of their output folder.</summary>
+/// <summary>The built net48 exes, run with mono in a temporary copy of their output folder.</summary>
 public class MonoProgramTests
 {
     private static string CopyOutput(string project)

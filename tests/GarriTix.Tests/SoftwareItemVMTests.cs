@@ -4,7 +4,7 @@ using Xunit;
 
 namespace GarriTix.Tests;
 
-/// <summary>Job 8: the catalogue window's rules for one row.</summary>
+/// <summary>The catalogue window's rules for one row.</summary>
 public class SoftwareItemVMTests
 {
     private static SoftwareItemVM Row(string status, string current, string target = "1.3", bool policyMode = false, string deployment = "", int detection = 1)
