@@ -14,7 +14,7 @@ public class PipeServerEvents
     /// <summary>
     /// Holds one latest in-progress event per (Type, Target), replayed to each new subscriber.
     /// </summary>
-    private readonly ConcurrentDictionary<(string Type, string Target), StatusEvent> _lastByLot = new();
+    private readonly ConcurrentDictionary<(string Type, string Target), StatusEvent> _lastByKey = new();
     private int _nextId;
     /// <summary>
     /// One write at a time, so a replay and a broadcast never interleave their frames on a pipe.
@@ -52,7 +52,7 @@ public class PipeServerEvents
         {
             // Copying the values lets ReportAsync change the dictionary while this subscriber is
             // still being sent the snapshot.
-            var snapshot = _lastByLot.Values.ToArray();
+            var snapshot = _lastByKey.Values.ToArray();
 
             foreach (var evt in snapshot)
             {
@@ -94,7 +94,7 @@ public class PipeServerEvents
 
     public async Task BroadcastLoadingSnapshotAsync(CancellationToken ct)
     {
-        var snapshot = _lastByLot.Values.ToArray();
+        var snapshot = _lastByKey.Values.ToArray();
 
         foreach (var kvp in _subscribers.ToArray())
         {
@@ -141,9 +141,9 @@ public class PipeServerEvents
         // Only in-progress events are remembered; a later event for the same key replaces the
         // earlier one, and a finished one drops the key.
         if (evt.IsLoading)
-            _lastByLot[key] = evt;                 // store snapshot once
+            _lastByKey[key] = evt;                 // store snapshot once
         else
-            _lastByLot.TryRemove(key, out _);      // no longer loading: no need for snapshot anymore
+            _lastByKey.TryRemove(key, out _);      // no longer loading: no need for snapshot anymore
 
         _log.LogInformation("[ReportAsync] Broadcast {n} subscribers...", _subscribers.Count);
         // The copy lets failed subscribers be removed inside the loop.
